@@ -12,8 +12,8 @@ using UnityEngine;
 namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute {
-        public string GUID { get; } public string Name { get; } public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public string GUID { get; } public string Name { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     public sealed class PluginInfo { public string Location { get; internal set; } }
@@ -56,11 +56,11 @@ namespace BepInEx.Configuration {
 
 namespace BepInEx.Logging {
     public sealed class ManualLogSource {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error", data); }
-        void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data); }
+        void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data); }
     }
 }

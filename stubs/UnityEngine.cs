@@ -28,17 +28,17 @@ namespace UnityEngine {
         readonly List<Component> components = new List<Component>();
         internal Scene scene = SceneManager.GetActiveScene();
         public Transform transform { get; }
-        public bool activeSelf { get; private set; }
-        public GameObject(string name) { this.name = name; activeSelf = true; transform = AddComponent<Transform>(); SceneManager.objects.Add(this); }
+        bool active = true;
+        public GameObject(string name) { this.name = name; transform = AddComponent<Transform>(); SceneManager.objects.Add(this); }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public Component AddComponent(Type componentType) {
             Component component = (Component)Activator.CreateInstance(componentType, true);
             component.name = name; component.gameObject = this; components.Add(component);
-            if (activeSelf) Wake(component);
+            if (active) Wake(component);
             return component;
         }
         public T GetComponent<T>() where T : Component { foreach (Component component in components) if (component is T) return (T)component; return null; }
-        public void SetActive(bool value) { activeSelf = value; if (value) foreach (Component component in components.ToArray()) Wake(component); }
+        public void SetActive(bool value) { active = value; if (value) foreach (Component component in components.ToArray()) Wake(component); }
         public void SendMessage(string methodName) { foreach (Component component in components.ToArray()) if (component is MonoBehaviour) ((MonoBehaviour)component).Call(methodName); }
         static void Wake(Component component) { MonoBehaviour behaviour = component as MonoBehaviour; if (behaviour != null && !behaviour.awake) { behaviour.awake = true; behaviour.Call("Awake"); } }
         internal void Remove(Component component) { components.Remove(component); }
