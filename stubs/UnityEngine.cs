@@ -143,14 +143,16 @@ namespace UnityEngine {
             ImageResult image;
             try { image = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); } catch (Exception) { return false; }
             tex.Resize(image.Width, image.Height);
-            for (int i = 0; i < tex.pixels.Length; i++) { int at = ((image.Height - 1 - i / image.Width) * image.Width + i % image.Width) * 4; tex.pixels[i] = new Color32(image.Data[at], image.Data[at + 1], image.Data[at + 2], image.Data[at + 3]); }
+            for (int i = 0; i < tex.pixels.Length; i++) { int at = BottomUp(i, image.Width, image.Height) * 4; tex.pixels[i] = new Color32(image.Data[at], image.Data[at + 1], image.Data[at + 2], image.Data[at + 3]); }
             return true;
         }
         public static byte[] EncodeToPNG(this Texture2D tex) {
             byte[] data = new byte[tex.pixels.Length * 4];
-            for (int i = 0; i < tex.pixels.Length; i++) { Color c = tex.pixels[(tex.height - 1 - i / tex.width) * tex.width + i % tex.width]; data[i * 4] = Byte(c.r); data[i * 4 + 1] = Byte(c.g); data[i * 4 + 2] = Byte(c.b); data[i * 4 + 3] = Byte(c.a); }
+            for (int i = 0; i < tex.pixels.Length; i++) { Color c = tex.pixels[BottomUp(i, tex.width, tex.height)]; data[i * 4] = Byte(c.r); data[i * 4 + 1] = Byte(c.g); data[i * 4 + 2] = Byte(c.b); data[i * 4 + 3] = Byte(c.a); }
             using (MemoryStream stream = new MemoryStream()) { new ImageWriter().WritePng(data, tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream); return stream.ToArray(); }
         }
+        // The index, counted from the bottom row, of the pixel that stands at index i counted from the top.
+        static int BottomUp(int i, int width, int height) { return (height - 1 - i / width) * width + i % width; }
         static byte Byte(float value) { return (byte)Math.Round(Mathf.Clamp01(value) * 255f); }
     }
 
