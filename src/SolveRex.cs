@@ -84,7 +84,7 @@ public sealed class SolveRex : BaseUnityPlugin {
             }
             SceneManager.sceneUnloaded += OnSceneUnloaded;
             Logger.LogInfo("SolveRex loaded; " + patched + " hooks. Generated satirical artwork.");
-        } catch (Exception ex) { Logger.LogError("SolveRex could not initialize: " + ex); enabledSetting.Value=false; }
+        } catch (Exception ex) { Logger.LogError("SolveRex could not initialize: " + ex); faces=null; }
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -35,7 +36,9 @@ namespace BepInEx {
 namespace BepInEx.Configuration {
     public sealed class ConfigFile {
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
+        readonly string configPath;
         public ConfigFile(string configPath) {
+            this.configPath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath)) {
@@ -47,11 +50,25 @@ namespace BepInEx.Configuration {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
             string text; ConfigEntry<T> entry = new ConfigEntry<T>();
             entry.Value = values.TryGetValue(section + "/" + key, out text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+            // Like BepInEx, setting a value writes the file at once.
+            entry.Saved = delegate(T value) { values[section + "/" + key] = Convert.ToString(value, CultureInfo.InvariantCulture); Save(); };
             return entry;
+        }
+        void Save() {
+            List<string> lines = new List<string>(); string section = null;
+            foreach (string key in values.Keys.OrderBy(key => key, StringComparer.Ordinal)) {
+                int slash = key.IndexOf('/');
+                if (key.Substring(0, slash) != section) { section = key.Substring(0, slash); lines.Add("[" + section + "]"); }
+                lines.Add(key.Substring(slash + 1) + " = " + values[key]);
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(configPath)); File.WriteAllLines(configPath, lines);
         }
     }
 
-    public sealed class ConfigEntry<T> { public T Value { get; set; } }
+    public sealed class ConfigEntry<T> {
+        T value; internal Action<T> Saved;
+        public T Value { get { return value; } set { this.value = value; if (Saved != null) Saved(value); } }
+    }
 }
 
 namespace BepInEx.Logging {

@@ -46,10 +46,13 @@ public sealed class SolveRexTests : IDisposable {
     }
 
     [Fact]
-    public void BrokenArtTurnsThePluginOff() {
+    public void BrokenArtTurnsThePluginOffUntilItIsMended() {
         File.WriteAllText(Path.Combine(PluginFolder, "talvarel-box-hands.png"), "not a PNG");
         Load();
         Assert.Contains("SolveRex could not initialize", log.ToString()); Assert.Empty(Patched());
+        Object.Destroy(manager); WriteSheet("talvarel-box-hands.png", 16, 8, Box);
+        Load();
+        Assert.Contains("SolveRex loaded", log.ToString());
     }
 
     [Fact]
