@@ -31,8 +31,7 @@ public sealed class SolveRex : BaseUnityPlugin {
     ConfigEntry<bool> enabledSetting, featuresSetting, handsSetting;
     readonly Dictionary<int, TMP_SpriteAsset> clones = new Dictionary<int, TMP_SpriteAsset>();
     readonly List<UnityEngine.Object> owned = new List<UnityEngine.Object>();
-    readonly Dictionary<
-    TMP_Text, TMP_SpriteAsset> originals = new Dictionary<TMP_Text, TMP_SpriteAsset>();
+    readonly Dictionary<TMP_Text, TMP_SpriteAsset> originals = new Dictionary<TMP_Text, TMP_SpriteAsset>();
     readonly Dictionary<Renderer, Material[]> originalRendererMaterials = new Dictionary<Renderer, Material[]>();
     readonly HashSet<int> failures = new HashSet<int>();
     readonly Dictionary<Type, System.Reflection.FieldInfo[]> displayFields = new Dictionary<Type, System.Reflection.FieldInfo[]>();
@@ -139,7 +138,7 @@ public sealed class SolveRex : BaseUnityPlugin {
             if (creepyFace == null) {
                 creepyFace = new Texture2D(256,256,TextureFormat.RGBA32,false); owned.Add(creepyFace); creepyFace.name = "SolveRex_CreepyPortrait";
                 creepyFace.wrapMode = TextureWrapMode.Clamp; creepyFace.filterMode = FilterMode.Bilinear;
-                    WriteTile(creepyFace,0,0,256,FaceCells["creepycrying"],0);
+                WriteTile(creepyFace,0,0,256,FaceCells["creepycrying"],0);
                 creepyFace.Apply(false,true);
             }
             Material replacement = new Material(original); owned.Add(replacement); replacement.name = "SolveRex_" + original.name;
@@ -183,7 +182,7 @@ public sealed class SolveRex : BaseUnityPlugin {
         // max(512,1280)=1280, so 2048 high.
         Texture oldTexture = source.spriteSheet; int width=Mathf.NextPowerOfTwo(oldTexture.width+7*128); int height=Mathf.NextPowerOfTwo(Mathf.Max(oldTexture.height,10*128));
         if (width>SystemInfo.maxTextureSize || height>SystemInfo.maxTextureSize) throw new InvalidOperationException("Atlas exceeds GPU texture limit");
-        Texture2D atlas = new Texture2D(width,height,TextureFormat.RGBA32,false); owned.Add(atlas); atlas.name=("SolveRex_"+source.name); atlas.filterMode=FilterMode.Bilinear; atlas.wrapMode=TextureWrapMode.Clamp;
+        Texture2D atlas = new Texture2D(width,height,TextureFormat.RGBA32,false); owned.Add(atlas); atlas.name="SolveRex_"+source.name; atlas.filterMode=FilterMode.Bilinear; atlas.wrapMode=TextureWrapMode.Clamp;
         // The zeroed array clears the atlas to transparent. The old sheet is copied through a
         // render texture so its pixels can be read back.
         atlas.SetPixels32(new Color32[width*height]); RenderTexture previous=RenderTexture.active; RenderTexture temp=RenderTexture.GetTemporary(oldTexture.width,oldTexture.height,0,RenderTextureFormat.ARGB32,RenderTextureReadWrite.Default);
