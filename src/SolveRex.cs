@@ -58,23 +58,18 @@ public sealed class SolveRex : BaseUnityPlugin {
             }
             harmony = new Harmony("local.solverex");
             int patched = 0;
-            DisplayTarget[] targets = DisplayTargets.All;
-            for (int t = 0; t < targets.Length; t++) {
-                DisplayTarget target = targets[t];
-                string name = target.TypeName;
-                Type type = AccessTools.TypeByName(name);
-                if (type == null) { Logger.LogWarning("Game type missing: " + name); continue; }
+            foreach (DisplayTarget target in DisplayTargets.All) {
+                Type type = AccessTools.TypeByName(target.TypeName);
+                if (type == null) { Logger.LogWarning("Game type missing: " + target.TypeName); continue; }
                 List<System.Reflection.FieldInfo> fields = new List<System.Reflection.FieldInfo>();
-                string[] members = target.Members;
-                for (int m = 0; m < members.Length; m++) {
-                    System.Reflection.FieldInfo field = type.GetField(members[m], System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                foreach (string member in target.Members) {
+                    System.Reflection.FieldInfo field = type.GetField(member, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                     if (field != null) fields.Add(field);
                 }
                 // A type listed twice in DisplayTargets would make this Add throw.
                 displayFields.Add(type, fields.ToArray());
-                string[] hooks = target.Hooks;
-                for (int h = 0; h < hooks.Length; h++) {
-                    System.Reflection.MethodInfo method = AccessTools.DeclaredMethod(type, hooks[h]);
+                foreach (string hook in target.Hooks) {
+                    System.Reflection.MethodInfo method = AccessTools.DeclaredMethod(type, hook);
                     if (method == null) continue;
                     // A hook name the type does not declare is skipped without a warning.
                     harmony.Patch(method, postfix: new HarmonyMethod(typeof(SolveRex), "AfterContext"));
@@ -121,8 +116,7 @@ public sealed class SolveRex : BaseUnityPlugin {
     void BindCosmeticIcon(Component context) {
         Transform icon = context.transform.Find("Screen/Base Icon/Icon");
         if (icon == null) return;
-        Renderer renderer = icon.GetComponent<MeshRenderer>();
-        BindPortraitRenderer(renderer, "Cosmetic Shop Machine - Screen Icon - Taxman", "CosmeticShopMachine/Screen/Base Icon/Icon");
+        BindPortraitRenderer(icon.GetComponent<MeshRenderer>(), "Cosmetic Shop Machine - Screen Icon - Taxman", "CosmeticShopMachine/Screen/Base Icon/Icon");
     }
 
     void BindPortraitRenderer(Renderer renderer, string materialPrefix, string contextName) {
