@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -34,7 +35,7 @@ public sealed class SolveRex : BaseUnityPlugin {
     readonly Dictionary<TMP_Text, TMP_SpriteAsset> originals = new Dictionary<TMP_Text, TMP_SpriteAsset>();
     readonly Dictionary<Renderer, Material[]> originalRendererMaterials = new Dictionary<Renderer, Material[]>();
     readonly HashSet<int> failures = new HashSet<int>();
-    readonly Dictionary<Type, System.Reflection.FieldInfo[]> displayFields = new Dictionary<Type, System.Reflection.FieldInfo[]>();
+    readonly Dictionary<Type, FieldInfo[]> displayFields = new Dictionary<Type, FieldInfo[]>();
 
     void Awake() {
         instance = this;
@@ -61,15 +62,15 @@ public sealed class SolveRex : BaseUnityPlugin {
             foreach (DisplayTarget target in DisplayTargets.All) {
                 Type type = AccessTools.TypeByName(target.TypeName);
                 if (type == null) { Logger.LogWarning("Game type missing: " + target.TypeName); continue; }
-                List<System.Reflection.FieldInfo> fields = new List<System.Reflection.FieldInfo>();
+                List<FieldInfo> fields = new List<FieldInfo>();
                 foreach (string member in target.Members) {
-                    System.Reflection.FieldInfo field = type.GetField(member, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    FieldInfo field = type.GetField(member, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     if (field != null) fields.Add(field);
                 }
                 // A type listed twice in DisplayTargets would make this Add throw.
                 displayFields.Add(type, fields.ToArray());
                 foreach (string hook in target.Hooks) {
-                    System.Reflection.MethodInfo method = AccessTools.DeclaredMethod(type, hook);
+                    MethodInfo method = AccessTools.DeclaredMethod(type, hook);
                     if (method == null) continue;
                     // A hook name the type does not declare is skipped without a warning.
                     harmony.Patch(method, postfix: new HarmonyMethod(typeof(SolveRex), "AfterContext"));
@@ -102,10 +103,10 @@ public sealed class SolveRex : BaseUnityPlugin {
         Type type = context.GetType();
         string typeName = type.Name;
         if (typeName == "CosmeticShopMachine") BindCosmeticIcon(context);
-        System.Reflection.FieldInfo[] fields;
+        FieldInfo[] fields;
         if (!displayFields.TryGetValue(type, out fields)) return;
         for (int i = 0; i < fields.Length; i++) {
-            System.Reflection.FieldInfo field = fields[i]; object value = field.GetValue(context);
+            FieldInfo field = fields[i]; object value = field.GetValue(context);
             TMP_Text text = value as TMP_Text;
             if (text != null) BindText(text, typeName);
             else if (typeName=="ExtractionPoint" && field.Name=="grossUp" && value is GameObject) BindPortraitRenderer(((GameObject)value).GetComponent<MeshRenderer>(), "Taxman Grossup Material", "ExtractionPoint/grossUp");
@@ -207,7 +208,7 @@ public sealed class SolveRex : BaseUnityPlugin {
         }
         // The glyph table is stored under whichever of the two field names exists. Apply comes
         // last because it drops the CPU copy and no more tiles can be written after it.
-        System.Reflection.FieldInfo glyphField=AccessTools.Field(typeof(TMP_SpriteAsset),"m_GlyphTable") ?? AccessTools.Field(typeof(TMP_SpriteAsset),"m_SpriteGlyphTable"); if (glyphField==null) throw new MissingFieldException("TMP sprite glyph table"); glyphField.SetValue(clone,oldGlyphs); AccessTools.Field(typeof(TMP_SpriteAsset),"m_SpriteCharacterTable").SetValue(clone,characters); clone.UpdateLookupTables(); atlas.Apply(false,true); Logger.LogInfo("Patched "+slot+" face/feature/hand sprites in "+source.name+"; rebound "+bound+" atlas texture properties."); return clone;
+        FieldInfo glyphField=AccessTools.Field(typeof(TMP_SpriteAsset),"m_GlyphTable") ?? AccessTools.Field(typeof(TMP_SpriteAsset),"m_SpriteGlyphTable"); if (glyphField==null) throw new MissingFieldException("TMP sprite glyph table"); glyphField.SetValue(clone,oldGlyphs); AccessTools.Field(typeof(TMP_SpriteAsset),"m_SpriteCharacterTable").SetValue(clone,characters); clone.UpdateLookupTables(); atlas.Apply(false,true); Logger.LogInfo("Patched "+slot+" face/feature/hand sprites in "+source.name+"; rebound "+bound+" atlas texture properties."); return clone;
     }
 
     void WriteTile(Texture2D atlas, int x, int y, int size, int cell, int part) {
