@@ -48,10 +48,10 @@ namespace BepInEx.Configuration {
             }
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
-            string text; ConfigEntry<T> entry = new ConfigEntry<T>();
-            entry.Value = values.TryGetValue(section + "/" + key, out text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+            string id = section + "/" + key, text; ConfigEntry<T> entry = new ConfigEntry<T>();
+            entry.Value = values.TryGetValue(id, out text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
             // Like BepInEx, setting a value writes the file at once.
-            entry.Saved = delegate(T value) { values[section + "/" + key] = Convert.ToString(value, CultureInfo.InvariantCulture); Save(); };
+            entry.Saved = delegate(T value) { values[id] = Convert.ToString(value, CultureInfo.InvariantCulture); Save(); };
             return entry;
         }
         void Save() {
